@@ -1,0 +1,13 @@
+namespace Belrovel.HomeAutomation.X10
+{
+    public enum X10Command
+    {
+        AllUnitsOff,
+        AllLightsOn,
+        TurnOn,
+        TurnOff,
+        Dim,
+        Brighten,
+        AllLightsOff
+    }
+}
