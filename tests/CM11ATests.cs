@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Concurrent;
+using System.Threading;
+using Belrovel.HomeAutomation.X10.Stubs;
+using Xunit;
+
+namespace Belrovel.HomeAutomation.X10.Tests
+{
+    public class CM11ATests
+    {
+        private const int timeout = 5000;
+
+        [Fact]
+        public void SendCommandTransmitsTheAddressAndTheFunction()
+        {
+            CM11ADevice device = new CM11ADevice();
+            using (CM11A cm11a = CM11A.Instance(device.PortName))
+            {
+                string sent;
+                cm11a.SendCommand(X10HouseCode.A, 1, X10Command.TurnOn);
+                Assert.True(device.Transmitted.TryTake(out sent, timeout));
+                Assert.Equal("04 66 06 62", sent);
+
+                cm11a.SendCommand(X10HouseCode.C, 3, X10Command.Dim, 50);
+                Assert.True(device.Transmitted.TryTake(out sent, timeout));
+                Assert.Equal("04 22 5e 24", sent);
+            }
+        }
+
+        [Fact]
+        public void HeardMessagesRaiseX10MessageReceived()
+        {
+            CM11ADevice device = new CM11ADevice();
+            BlockingCollection<string> heard = new BlockingCollection<string>();
+            using (CM11A cm11a = CM11A.Instance(device.PortName))
+            {
+                string message;
+                cm11a.X10MessageReceived += e => heard.Add(e.ToString());
+                Thread.Sleep(300); // until the port watches the ring line
+
+                device.Hear(new byte[] { 0x02, 0x66, 0x62 });
+                Assert.True(heard.TryTake(out message, timeout));
+                Assert.Equal("A1 TurnOn", message);
+
+                device.Hear(new byte[] { 0x02, 0xe2, 0xe3 });
+                Assert.True(heard.TryTake(out message, timeout));
+                Assert.Equal("B3 TurnOff", message);
+            }
+        }
+
+        [Fact]
+        public void APowerFailureSetsTheClockToNow()
+        {
+            CM11ADevice device = new CM11ADevice();
+
+            // Left open: the ring's handler still finishes the clock exchange.
+            CM11A.Instance(device.PortName);
+            Thread.Sleep(300); // until the port watches the ring line
+            device.FailPower();
+
+            // bytes 1 to 6 of the clock, after its 0x9b header
+            byte[] clock;
+            Assert.True(device.Clocks.TryTake(out clock, timeout));
+            DateTime now = DateTime.Now;
+            int minutes = clock[2] * 120 + clock[1];
+            Assert.InRange((now.Hour * 60 + now.Minute - minutes + 1440) % 1440, 0, 1);
+            Assert.Equal(now.DayOfYear, clock[3] + ((clock[4] & 0x80) != 0 ? 256 : 0));
+            Assert.Equal(1 << (int)now.DayOfWeek, clock[4] & 0x7f);
+            Assert.Equal(0x60, clock[5]);
+        }
+    }
+}
