@@ -168,6 +168,8 @@ namespace Belrovel.HomeAutomation.X10
                                        0x10, // L 0001
                                        0x20, // M 0010
                                        0x30, // N 0011
+                                       0x40, // O 0100
+                                       0x50, // P 0101
             };
             byte b = houseCodeBits[(int)houseCode];
             if (unitCode >= 9)

@@ -23,6 +23,10 @@ namespace Belrovel.HomeAutomation.X10.Tests
                 cm17a.SendCommand(X10HouseCode.B, 9, X10Command.TurnOff);
                 Assert.True(device.Sent.TryTake(out sent, timeout));
                 Assert.Equal("74 20", sent);
+
+                cm17a.SendCommand(X10HouseCode.P, 16, X10Command.TurnOff);
+                Assert.True(device.Sent.TryTake(out sent, timeout));
+                Assert.Equal("54 78", sent);
             }
         }
     }
