@@ -231,7 +231,6 @@ namespace Belrovel.HomeAutomation.X10
 
             this.SerialPort.Write(new byte[] { 0 },0,1 );
             this.SerialPort.ReadByte();
-            serialPort.PinChanged += new SerialPinChangedEventHandler(serialPort_PinChanged);
             
             
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Threading;
 using Belrovel.HomeAutomation.X10.Stubs;
 using Xunit;
 
@@ -36,7 +35,8 @@ namespace Belrovel.HomeAutomation.X10.Tests
             {
                 string message;
                 cm11a.X10MessageReceived += e => heard.Add(e.ToString());
-                Thread.Sleep(300); // until the port watches the ring line
+                // a command first: each one used to add another ring handler
+                cm11a.SendCommand(X10HouseCode.A, 1, X10Command.TurnOn);
 
                 device.Hear(new byte[] { 0x02, 0x66, 0x62 });
                 Assert.True(heard.TryTake(out message, timeout));
@@ -45,6 +45,9 @@ namespace Belrovel.HomeAutomation.X10.Tests
                 device.Hear(new byte[] { 0x02, 0xe2, 0xe3 });
                 Assert.True(heard.TryTake(out message, timeout));
                 Assert.Equal("B3 TurnOff", message);
+
+                // nothing more is heard, and the port's read timeout passes
+                Assert.False(heard.TryTake(out message, 3000));
             }
         }
 
@@ -53,9 +56,9 @@ namespace Belrovel.HomeAutomation.X10.Tests
         {
             CM11ADevice device = new CM11ADevice();
 
-            // Left open: the ring's handler still finishes the clock exchange.
-            CM11A.Instance(device.PortName);
-            Thread.Sleep(300); // until the port watches the ring line
+            // A command first, so that the port watches the ring line. Left
+            // open: the ring's handler still finishes the clock exchange.
+            CM11A.Instance(device.PortName).SendCommand(X10HouseCode.A, 1, X10Command.TurnOn);
             device.FailPower();
 
             // bytes 1 to 6 of the clock, after its 0x9b header
