@@ -48,7 +48,8 @@ namespace Belrovel.HomeAutomation.X10.Example
                     Console.ReadLine();
                 }
             }
-            catch (Exception e) when (e is ArgumentException || e is IOException)
+            catch (Exception e) when (e is ArgumentException || e is IOException ||
+                e is FormatException || e is OverflowException)
             {
                 Console.Error.WriteLine(e.Message);
                 Environment.ExitCode = 1;

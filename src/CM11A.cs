@@ -117,6 +117,10 @@ namespace Belrovel.HomeAutomation.X10
 
         private X10HouseCode houseCodeToMonitor;
 
+        // Held while the port is read or written, by every holder of the
+        // device and by the ring line's handler.
+        private object lockObject = new object();
+
 
         #endregion
 
@@ -214,23 +218,29 @@ namespace Belrovel.HomeAutomation.X10
             bool commandSent = false;
             int numTries = 0;
 
-            // Send the address and function
-            do
+            lock (this.lockObject)
             {
-                numTries++;
-                if (numTries > 10)
-                    throw new IOException(
-                        "The CM11A device was unable to send the requested address.");
-
-                if (SendCommandBytes(addressBytes))
+                // Send the address and function
+                do
                 {
-                    commandSent = SendCommandBytes(functionBytes);
-                }
+                    numTries++;
+                    if (numTries > 10)
+                        throw new IOException(
+                            "The CM11A device was unable to send the requested address.");
 
-            } while (!commandSent);
+                    if (SendCommandBytes(addressBytes))
+                    {
+                        // acknowledge the address and wait until it is sent
+                        this.SerialPort.Write(new byte[] { acknowledgeCode }, 0, 1);
+                        this.SerialPort.ReadByte();
+                        commandSent = SendCommandBytes(functionBytes);
+                    }
 
-            this.SerialPort.Write(new byte[] { 0 },0,1 );
-            this.SerialPort.ReadByte();
+                } while (!commandSent);
+
+                this.SerialPort.Write(new byte[] { 0 },0,1 );
+                this.SerialPort.ReadByte();
+            }
             
             
 
@@ -444,8 +454,6 @@ namespace Belrovel.HomeAutomation.X10
         {
             get 
             {
-                object lockObject = new object();
-
                 lock (lockObject)
                 {
                     return this.serialPort;
@@ -503,8 +511,14 @@ namespace Belrovel.HomeAutomation.X10
         {
             if (e.EventType == SerialPinChange.Ring)
             {
-                byte response = (byte)this.serialPort.ReadByte();
-                this.HandleResponse(response);
+                lock (this.lockObject)
+                {
+                    // a command sent meanwhile may have answered the ring
+                    if (this.serialPort.BytesToRead == 0)
+                        return;
+                    byte response = (byte)this.serialPort.ReadByte();
+                    this.HandleResponse(response);
+                }
             }
         }
     }

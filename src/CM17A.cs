@@ -25,6 +25,9 @@ namespace Belrovel.HomeAutomation.X10
         // Timeout between bits in milliseconds.
         private int waitDuration = 5;
 
+        // Held while a command is sent, by every holder of the device.
+        private object lockObject = new object();
+
         private CM17A(string portName)
         {
             this.portName = portName;
@@ -85,8 +88,6 @@ namespace Belrovel.HomeAutomation.X10
                 throw new ArgumentOutOfRangeException("unitCode", unitCode,
                     "The unit code must be between 1 - 16.");
 
-
-            object lockObject = new object();
 
             lock (lockObject)
             {
@@ -156,20 +157,20 @@ namespace Belrovel.HomeAutomation.X10
             byte[] houseCodeBits = { 
                                      0x60, // A 0110
                                      0x70, // B 0111
-                                     0x80, // C 1000
-                                     0x90, // D 1001
-                                     0xA0, // E 1010
-                                     0xB0, // F 1011
-                                     0xC0, // G 1100
-                                     0xD0, // H 1101
+                                     0x40, // C 0100
+                                     0x50, // D 0101
+                                     0x80, // E 1000
+                                     0x90, // F 1001
+                                     0xA0, // G 1010
+                                     0xB0, // H 1011
                                      0xE0, // I 1110
                                      0xF0, // J 1111
-                                       0x00, // K 0000
-                                       0x10, // L 0001
-                                       0x20, // M 0010
-                                       0x30, // N 0011
-                                       0x40, // O 0100
-                                       0x50, // P 0101
+                                       0xC0, // K 1100
+                                       0xD0, // L 1101
+                                       0x00, // M 0000
+                                       0x10, // N 0001
+                                       0x20, // O 0010
+                                       0x30, // P 0011
             };
             byte b = houseCodeBits[(int)houseCode];
             if (unitCode >= 9)

@@ -16,13 +16,18 @@ namespace Belrovel.HomeAutomation.X10.Tests
             using (CM11A cm11a = CM11A.Instance(device.PortName))
             {
                 string sent;
+                // the address and the function are each acknowledged
                 cm11a.SendCommand(X10HouseCode.A, 1, X10Command.TurnOn);
                 Assert.True(device.Transmitted.TryTake(out sent, timeout));
-                Assert.Equal("04 66 06 62", sent);
+                Assert.Equal("04 66", sent);
+                Assert.True(device.Transmitted.TryTake(out sent, timeout));
+                Assert.Equal("06 62", sent);
 
                 cm11a.SendCommand(X10HouseCode.C, 3, X10Command.Dim, 50);
                 Assert.True(device.Transmitted.TryTake(out sent, timeout));
-                Assert.Equal("04 22 5e 24", sent);
+                Assert.Equal("04 22", sent);
+                Assert.True(device.Transmitted.TryTake(out sent, timeout));
+                Assert.Equal("5e 24", sent);
             }
         }
 
@@ -45,6 +50,12 @@ namespace Belrovel.HomeAutomation.X10.Tests
                 device.Hear(new byte[] { 0x02, 0xe2, 0xe3 });
                 Assert.True(heard.TryTake(out message, timeout));
                 Assert.Equal("B3 TurnOff", message);
+
+                // a message heard while a command is sent
+                device.Hear(new byte[] { 0x02, 0x66, 0x63 });
+                cm11a.SendCommand(X10HouseCode.A, 1, X10Command.TurnOff);
+                Assert.True(heard.TryTake(out message, timeout));
+                Assert.Equal("A1 TurnOff", message);
 
                 // nothing more is heard, and the port's read timeout passes
                 Assert.False(heard.TryTake(out message, 3000));

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Belrovel.HomeAutomation.X10.Stubs;
 using Xunit;
 
@@ -26,7 +27,18 @@ namespace Belrovel.HomeAutomation.X10.Tests
 
                 cm17a.SendCommand(X10HouseCode.P, 16, X10Command.TurnOff);
                 Assert.True(device.Sent.TryTake(out sent, timeout));
-                Assert.Equal("54 78", sent);
+                Assert.Equal("34 78", sent);
+
+                // two threads send on the shared device at once
+                Thread thread = new Thread(() => cm17a.SendCommand(X10HouseCode.A, 2, X10Command.TurnOn));
+                thread.Start();
+                cm17a.SendCommand(X10HouseCode.A, 3, X10Command.TurnOn);
+                thread.Join();
+                string[] both = new string[2];
+                Assert.True(device.Sent.TryTake(out both[0], timeout));
+                Assert.True(device.Sent.TryTake(out both[1], timeout));
+                Array.Sort(both);
+                Assert.Equal(new string[] { "60 08", "60 10" }, both);
             }
         }
     }

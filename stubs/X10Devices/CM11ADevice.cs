@@ -19,7 +19,7 @@ namespace Belrovel.HomeAutomation.X10.Stubs
         private const byte powerFailureCode = 0xa5;
 
         private List<byte> received = new List<byte>();
-        private List<byte> pairs = new List<byte>();
+        private List<byte> pair = new List<byte>();
         private byte[] heard;
         private bool powerFailed;
         private BlockingCollection<string> transmitted = new BlockingCollection<string>();
@@ -94,12 +94,12 @@ namespace Belrovel.HomeAutomation.X10.Stubs
                 }
                 else if (first == transmitCode)
                 {
-                    if (this.pairs.Count > 0)
+                    if (this.pair.Count > 0)
                     {
-                        string sent = Hex(this.pairs.ToArray());
+                        string sent = Hex(this.pair.ToArray());
                         Console.WriteLine("CM11A transmits: {0}", sent);
                         this.transmitted.Add(sent);
-                        this.pairs.Clear();
+                        this.pair.Clear();
                     }
                     this.terminal.Write(readyCode);
                 }
@@ -127,8 +127,9 @@ namespace Belrovel.HomeAutomation.X10.Stubs
                 }
                 else
                 {
-                    // keep the pair and answer its checksum
-                    this.pairs.AddRange(this.received);
+                    // answer the checksum; only an acknowledged pair is transmitted
+                    this.pair.Clear();
+                    this.pair.AddRange(this.received);
                     this.terminal.Write((byte)((this.received[0] + this.received[1]) & 0xff));
                 }
                 this.received.Clear();
