@@ -238,7 +238,7 @@ namespace Belrovel.HomeAutomation.X10
 
                 } while (!commandSent);
 
-                this.SerialPort.Write(new byte[] { 0 },0,1 );
+                this.SerialPort.Write(new byte[] { acknowledgeCode }, 0, 1);
                 this.SerialPort.ReadByte();
             }
             
@@ -443,7 +443,7 @@ namespace Belrovel.HomeAutomation.X10
             
             this.SerialPort.ReadByte();
             
-            this.SerialPort.Write(new byte[] { 0 }, 0, 1);
+            this.SerialPort.Write(new byte[] { acknowledgeCode }, 0, 1);
 
             this.SerialPort.ReadByte();
 
