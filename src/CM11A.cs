@@ -278,10 +278,10 @@ namespace Belrovel.HomeAutomation.X10
             byte h = addressCodes[(int)houseCode];
             byte u = addressCodes[unitCode - 1];
 
-            byte function = Convert.ToByte(
+            byte address = Convert.ToByte(
                 ((h << 4) | u));
 
-            return new byte[2] { addressNotificationCode, function };
+            return new byte[2] { addressNotificationCode, address };
         }
 
         private byte[] CreateFunction(X10HouseCode houseCode,
@@ -294,22 +294,22 @@ namespace Belrovel.HomeAutomation.X10
             byte function = Convert.ToByte(
                 ((h << 4) | c));
 
-            byte address = 0x00;
+            byte header = 0x00;
             byte dim = 0x00;
 
             if (command == X10Command.Brighten ||
                 command == X10Command.Dim)
             {
                 dim = Convert.ToByte(Math.Floor(dimOrBrightAmount * .01 * 22));
-                address = Convert.ToByte(((dim << 3) | functionNotificationBaseCode));
+                header = Convert.ToByte(((dim << 3) | functionNotificationBaseCode));
             }
             else
             {
-                address = functionNotificationBaseCode;
+                header = functionNotificationBaseCode;
 
             }
 
-            return new byte[2] { address, function };
+            return new byte[2] { header, function };
         }
 
         private void HandleResponse(byte response)
