@@ -403,8 +403,7 @@ namespace Belrovel.HomeAutomation.X10
 
         private X10Command GetCommand(byte functionCommand)
         {
-            byte command = Convert.ToByte(functionCommand & 0x0f);
-            return (X10Command)command;
+            return (X10Command)(functionCommand & 0x0f);
         }
 
         private void SetClock()
